@@ -6,6 +6,21 @@ namespace U8DBTool
     public class Main
     {
         private string _cnString = "";
+
+        /// <summary>
+        /// The portal's call: opens the screen named strfrmName (its class name) as a maximized MDI
+        /// child of pForm, on the login's connection string ufdbName, or brings it forward if open.
+        /// </summary>
+        public void Open(string ufdbName, Form pForm, string strfrmName)
+        {
+            GetConnectString(ufdbName);
+            if (CheckForm(pForm, strfrmName)) return;
+            Form form = (Form)Activator.CreateInstance(GetType().Assembly.GetType("U8DBTool." + strfrmName, true), _cnString);
+            form.MdiParent = pForm;
+            form.WindowState = FormWindowState.Maximized;
+            form.Show();
+        }
+
         private void GetConnectString(string ufdbName)
         {
             // Splits on every ';', so a quoted value containing ';' would be cut apart. A provider
