@@ -112,15 +112,14 @@ namespace U8DBTool
                         if (_u8tables.Contains(strTableName))
                         {
                             // sp_spaceused columns are name, rows, reserved, data, index_size,
-                            // unused; they are placed out of order here so that data space comes
-                            // before index space and reserved space, matching the column layout of
-                            // tbAll.
+                            // unused; data and index space are placed ahead of reserved space,
+                            // matching the column layout of tbAll.
                             tbAll.Rows.Add(reader.GetString(0), 
                                 _u8tables[strTableName].ToString(), 
                                 int.Parse(reader.GetString(1)),
+                                reader.GetString(3),
                                 reader.GetString(4),
                                 reader.GetString(2),
-                                reader.GetString(3),
                                 reader.GetString(5));
                         }
                         else
@@ -128,9 +127,9 @@ namespace U8DBTool
                             tbAll.Rows.Add(reader.GetString(0),       /*表名*/
                                 "",    /*摘要*/
                                 int.Parse(reader.GetString(1)),      /*记录数*/
-                                reader.GetString(4),       /*数据空间*/
-                                reader.GetString(2),       /*索引数据空间*/
-                                reader.GetString(3),       /*保留空间*/
+                                reader.GetString(3),       /*数据空间*/
+                                reader.GetString(4),       /*索引数据空间*/
+                                reader.GetString(2),       /*保留空间*/
                                 reader.GetString(5));      /*未使用空间*/
                         }                        
                     }
@@ -187,8 +186,7 @@ namespace U8DBTool
             strFileName = this.GetType().Assembly.Location;
             // U8ERPConfig.xml is read from the folder that holds the executable, not from the
             // current working directory.
-            strFileName = strFileName.Substring(0, strFileName.LastIndexOf("\\"));
-            strFileName += "\\U8ERPConfig.xml";
+            strFileName = Path.Combine(Path.GetDirectoryName(strFileName), "U8ERPConfig.xml");
 
             using (SqlConnection cn = new SqlConnection(_cnString))
             {
@@ -439,7 +437,7 @@ namespace U8DBTool
             String strKey = "";
 
             strFileName = this.GetType().Assembly.Location;
-            strFileName = strFileName.Substring(0, strFileName.LastIndexOf("\\")) + "\\U8Tables.xml";
+            strFileName = Path.Combine(Path.GetDirectoryName(strFileName), "U8Tables.xml");
 
             if (!File.Exists(strFileName))
             {

@@ -81,6 +81,14 @@ namespace U8DBTool.Tests
         }
 
         [Fact]
+        public void MissingDatabaseFailsWithTheServersMessage()
+        {
+            SqlException error = Assert.Throws<SqlException>(() => _instance.GetDBProperty("NO_SUCH_DB"));
+
+            Assert.Contains("NO_SUCH_DB", error.Message);
+        }
+
+        [Fact]
         public void UnknownSessionHasNoStatement()
         {
             Assert.Equal("", _instance.GetProcessSql(int.MaxValue));

@@ -4,5 +4,6 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build U8DBTool.slnx -nologo -v q
 bash stubs/start-sqlserver.sh
-runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
-xvfb-run -a mono "$runner" tests/bin/Debug/net48/U8DBTool.Tests.dll
+packages=$(dotnet nuget locals global-packages --list | sed "s/^global-packages: //")
+runner=${packages%/}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+xvfb-run -a mono "$runner" tests/bin/Debug/net48/U8DBTool.Tests.dll -noshadow

@@ -11,7 +11,7 @@ static class Program
         Form portal = new Form { IsMdiContainer = true, Text = "Portal", Width = 1024, Height = 700 };
         MenuStrip menu = new MenuStrip();
         U8DBTool.Main tool = new U8DBTool.Main();
-        string[,] screens = { { "数据库维护", "FrmMaintenance" }, { "运行状态", "FrmRunTime" } };
+        string[,] screens = { { "数据库维护", "FrmMaintenance" }, { "运行状态", "FrmRunTime" }, { "数据库概况", "FrmDatabaseDetail" }, { "表统计", "FrmTableDetail" } };
         for (int i = 0; i < screens.GetLength(0); i++)
         {
             string name = screens[i, 1];

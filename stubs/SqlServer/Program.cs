@@ -384,7 +384,7 @@ class Session
         {
             object[] table = ResolveTable(m.Groups[2].Value.Replace("]]", "]"));
             string column = m.Groups[1].Value.Replace("]]", "]");
-            string name = (string)Scalar("SELECT quote_ident(attname) FROM pg_attribute WHERE attrelid = @p0 AND attnum > 0 AND NOT attisdropped AND lower(attname) = lower(@p1)", table[0], column);
+            string name = (string)Scalar("SELECT quote_ident(attname) FROM pg_attribute WHERE attrelid = @p0::oid AND attnum > 0 AND NOT attisdropped AND lower(attname) = lower(@p1)", table[0], column);
             if (name == null) throw new StandInException("Invalid column name '" + column + "'.");
             sets.Add(Query("SELECT to_char(min(" + name + "), 'YYYY-MM-DD HH24:MI:SS') AS \"dMinDate\", to_char(max(" + name + "), 'YYYY-MM-DD HH24:MI:SS') AS \"dMaxDate\" FROM " + table[1]));
         }
@@ -521,7 +521,7 @@ class Session
     /// <summary>A user table found without regard to case: its oid and its qualified, quoted name.</summary>
     object[] ResolveTable(string name)
     {
-        List<object[]> rows = Query("SELECT c.oid, quote_ident(n.nspname) || '.' || quote_ident(c.relname), c.relname" + UserTables
+        List<object[]> rows = Query("SELECT c.oid::bigint, quote_ident(n.nspname) || '.' || quote_ident(c.relname), c.relname" + UserTables
             + " AND lower(c.relname) = lower(@p0) ORDER BY n.nspname <> 'public' LIMIT 1", name).Rows;
         if (rows.Count == 0) throw new StandInException("The object '" + name + "' does not exist in database '" + _pg.Database + "' or is invalid for this operation.");
         return rows[0];
@@ -533,7 +533,7 @@ class Session
         object[] table = ResolveTable(name);
         object[] s = Query(@"SELECT (SELECT count(*) FROM " + table[1] + @"), pg_total_relation_size(c.oid),
                 pg_relation_size(c.oid) + COALESCE(pg_relation_size(c.reltoastrelid), 0), pg_indexes_size(c.oid)
-            FROM pg_class c WHERE c.oid = @p0", table[0]).Rows[0];
+            FROM pg_class c WHERE c.oid = @p0::oid", table[0]).Rows[0];
         long reserved = Convert.ToInt64(s[1]), data = Convert.ToInt64(s[2]), index = Convert.ToInt64(s[3]);
         return new ResultSet(new Column("name", 'S'), new Column("rows", 'S'), new Column("reserved", 'S'), new Column("data", 'S'),
                 new Column("index_size", 'S'), new Column("unused", 'S'))
