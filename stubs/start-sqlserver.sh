@@ -28,8 +28,8 @@ for db in master "$sample"; do
 done
 
 if ! (exec 3<>"/dev/tcp/127.0.0.1/$SQLSERVER_STANDIN_PORT") 2>/dev/null; then
-  dotnet build SqlServer -c Release -v q -nologo >/dev/null
-  nohup dotnet SqlServer/bin/Release/net10.0/SqlServerStandIn.dll >"${TMPDIR:-/tmp}/sqlserver-standin.log" 2>&1 &
+  dotnet build SqlServer -v q -nologo >/dev/null
+  nohup dotnet SqlServer/bin/Debug/net10.0/SqlServerStandIn.dll >"${TMPDIR:-/tmp}/sqlserver-standin.log" 2>&1 &
   for _ in $(seq 60); do
     (exec 3<>"/dev/tcp/127.0.0.1/$SQLSERVER_STANDIN_PORT") 2>/dev/null && break
     sleep 1
