@@ -323,12 +323,6 @@ class Session
                 value = length == 0xFFFF ? null : Encoding.Unicode.GetString(p, at + 10, length);
                 at += 10 + (length == 0xFFFF ? 0 : length);
             }
-            else if (type == 0x63)
-            {
-                int length = BitConverter.ToInt32(p, at + 10);
-                value = length < 0 ? null : Encoding.Unicode.GetString(p, at + 14, length);
-                at += 14 + Math.Max(length, 0);
-            }
             else throw new NotSupportedException("Parameter type " + type + " is not served by the stand-in.");
             // The statement and its declarations come unnamed; the values follow under their names.
             if (parameter == "") sql = sql ?? (string)value;
