@@ -295,7 +295,7 @@ CREATE TABLE #TRAN_LOG_SPACE_USAGE (DATABASE_NAME SYSNAME, LOG_SIZE_MB FLOAT, LO
                             Select spid AS [进程 ID], blocked AS [阻塞进程 ID], 
                             cpu AS [CPU 耗时], physical_io [磁盘 IO], hostname AS 客户端名称, program_name AS 执行程序名称, 
                                                           (Select name From sysdatabases Where dbid = BLS.dbid) AS [数据库], waittime AS [等待时间],
-                                                          (Select hostname From @processes Where spid = BLS.spid) AS [引起阻塞的客户端名称] 
+                                                          (Select hostname From @processes Where spid = BLS.blocked) AS [引起阻塞的客户端名称] 
                             From @blockedProcesses BLS Order By blocked, spid 
 
                             declare rs cursor FAST_FORWARD 

@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
@@ -67,6 +68,8 @@ namespace U8DBTool.Tests
                     DataRow[] rows = blocked.Tables[0].Rows.Cast<DataRow>().ToArray();
                     Assert.Equal(new[] { blockerId, waiterId }, rows.Select(r => (int)r["进程 ID"]));
                     Assert.Equal(new[] { 0, blockerId }, rows.Select(r => (int)r["阻塞进程 ID"]));
+                    // The blocker's host stands beside the waiter; a head blocker has none.
+                    Assert.Equal(new[] { DBNull.Value, rows[0]["客户端名称"] }, rows.Select(r => r["引起阻塞的客户端名称"]));
                     DataRow statement = blocked.Tables[1].Rows.Cast<DataRow>().Single();
                     Assert.Equal(blockerId, (int)statement[3]);
                     Assert.Contains(update, (string)statement[2]);

@@ -345,7 +345,10 @@ class Session
             Reconnect(database);
             EnvChange(w, 1, database, old);
         }
-        else if (sql.Contains("@blockedProcesses", StringComparison.OrdinalIgnoreCase)) sets.AddRange(BlockedProcesses());
+        else if (sql.Contains("@blockedProcesses", StringComparison.OrdinalIgnoreCase))
+        {
+            sets.AddRange(BlockedProcesses(Regex.Match(sql, @"spid\s*=\s*BLS\.(\w+)\s*\)\s*AS\s*\[引起阻塞的客户端名称\]", Options).Groups[1].Value));
+        }
         else if (sql.Contains("#TRAN_LOG_SPACE_USAGE", StringComparison.OrdinalIgnoreCase)) sets.AddRange(DatabaseSpace());
         else if (sql.Contains("rebuild_cur", StringComparison.OrdinalIgnoreCase)) Query("REINDEX DATABASE " + Quote(_pg.Database));
         else if (Regex.IsMatch(sql, @"^\s*sp_updatestats\s*$", Options)) Query("ANALYZE");
@@ -472,8 +475,9 @@ class Session
         return set;
     }
 
-    /// <summary>The blocked sessions with their head blockers, then the statement of each head blocker.</summary>
-    IEnumerable<ResultSet> BlockedProcesses()
+    /// <summary>The blocked sessions with their head blockers, then the statement of each head blocker. The last column is
+    /// the host of the session that the batch's subquery keys on (hostKey names BLS's column: spid or blocked).</summary>
+    IEnumerable<ResultSet> BlockedProcesses(string hostKey)
     {
         List<object[]> all = Activity();
         Func<object[], int> blocker = a => ((int[])a[4]).Length > 0 ? ((int[])a[4])[0] : 0;
@@ -488,7 +492,8 @@ class Session
         {
             long[] usage = ProcessUsage((int)a[0]);
             long wait = (string)a[7] == "Lock" ? (long)(DateTime.UtcNow - ((DateTime)a[8]).ToUniversalTime()).TotalMilliseconds : 0;
-            set.Add(a[0], blocker(a), usage[0], usage[1], a[3], a[9], a[5], wait, a[3]);
+            int hostOf = hostKey.Equals("blocked", StringComparison.OrdinalIgnoreCase) ? blocker(a) : (int)a[0];
+            set.Add(a[0], blocker(a), usage[0], usage[1], a[3], a[9], a[5], wait, all.Where(b => (int)b[0] == hostOf).Select(b => b[3]).FirstOrDefault());
             if (blocker(a) == 0) statements.Add("Language Event", 0, a[6], a[0]);
         }
         return new[] { set, statements };
