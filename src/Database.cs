@@ -359,7 +359,7 @@ namespace U8DBTool
         {
             // On SQL Server 2000 (product version starting with "8.") the script uses DBCC
             // DBREINDEX, because ALTER INDEX is not available there. Statistics-only entries,
-            // auto-created statistics (_WA names) and hypothetical indexes are filtered out, since
+            // auto-created statistics (_WA_ names) and hypothetical indexes are filtered out, since
             // they are rows in sysindexes but cannot be rebuilt.
             String strSql = @"declare @table_name nvarchar(255)
                             declare @index_name nvarchar(255)
@@ -374,7 +374,7 @@ namespace U8DBTool
                             declare rebuild_cur cursor for 
                             select a.name, b.name, d.name 
                             from sysindexes a, sysobjects b, sysusers d
-                            where a.id = b.id and b.xtype = 'U' and a.indid >= 1 and a.name not like '%_WA%' and d.uid = b.uid
+                            where a.id = b.id and b.xtype = 'U' and a.indid >= 1 and a.name not like '[_]WA[_]%' and d.uid = b.uid
  				                    and indexproperty(a.id, a.name, N'IsStatistics')=0  
                                     and indexproperty(a.id, a.name, N'IsAutoStatistics')=0 
 				                    and indexproperty(a.id, a.name, N'IsHypothetical')=0 
