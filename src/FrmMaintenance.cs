@@ -113,11 +113,11 @@ namespace U8DBTool
         {
             try
             {
-                // Layout is computed from the outer form size, so the 30 pixels keep the tab
-                // bottom clear of the window border.
-                tab.Width = this.Width - tab.Left - panelButtons.Width;
-                tab.Height = this.Height - tab.Top - 30;
-                panelButtons.Left = this.Width - panelButtons.Width;
+                // Layout is computed from the client area, which leaves out the title bar and
+                // borders, so the tab bottom stays inside the window.
+                tab.Width = this.ClientSize.Width - tab.Left - panelButtons.Width;
+                tab.Height = this.ClientSize.Height - tab.Top;
+                panelButtons.Left = this.ClientSize.Width - panelButtons.Width;
                 // Exceptions are swallowed because resize fires during load and minimise, when
                 // sizes can be too small for these sums.
                 progressBar.Top = tab.Height / 2 - progressBar.Height;

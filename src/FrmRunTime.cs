@@ -683,8 +683,8 @@ namespace U8DBTool
 		{
 			try
 			{
-				tab.Width=this.Width-15;
-				tab.Height=this.Height-tab.Top-30;
+				tab.Width=this.ClientSize.Width-15;
+				tab.Height=this.ClientSize.Height-tab.Top;
 				// Math.Abs keeps the width non-negative when the form is shrunk below the tab's
 				// margin.
 				gridBlock.Width=Math.Abs(tab.Width-15);

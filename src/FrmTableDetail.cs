@@ -78,9 +78,9 @@ namespace U8DBTool
         {
             try
             {
-                tab.Width = this.Width - tab.Left - panelButtons.Width;
-                tab.Height = this.Height - tab.Top - 30;
-                panelButtons.Left = this.Width - panelButtons.Width;
+                tab.Width = this.ClientSize.Width - tab.Left - panelButtons.Width;
+                tab.Height = this.ClientSize.Height - tab.Top;
+                panelButtons.Left = this.ClientSize.Width - panelButtons.Width;
                 progressBar.Top = tab.Top + tab.Height / 2 - progressBar.Height;
                 progressBar.Left = tab.Left + (tab.Width - progressBar.Width) / 2;
             }
