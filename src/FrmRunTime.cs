@@ -593,12 +593,18 @@ namespace U8DBTool
 
 		private void timerBlock_Tick(object sender, System.EventArgs e)
 		{
+			// The timer rests while the refresh, and any error box it shows, is open, so ticks do
+			// not stack up boxes; it starts again if auto refresh is still checked.
+			timerBlock.Enabled=false;
 			cmdRefresh_Click(sender,e);
+			timerBlock.Enabled=chkAutoRefreshBlock.Checked;
 		}
 
 		private void timerProcess_Tick(object sender, System.EventArgs e)
 		{
+			timerProcess.Enabled=false;
 			btnRefreshProcess_Click(sender,e);
+			timerProcess.Enabled=chkAutoRefreshProcess.Checked;
 		}
 
 		private void chkAutoRefreshBlock_CheckedChanged(object sender, System.EventArgs e)
