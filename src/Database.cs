@@ -158,14 +158,14 @@ namespace U8DBTool
             XmlDocument doc = new XmlDocument();
 
             int iIndex = -1;
-            int iCount = 0;
-            int iCount1 = 0;
+            int iMainCount = 0;
+            int iDetailCount = 0;
             String strMainTableName = "";
-            String strMainSpace1 = "";
-            String strDetailSpace1 = "";
+            String strMainDataSpace = "";
+            String strMainIndexSpace = "";
             String strDetailTableName = "";
-            String strDetailSpace2 = "";
-            String strDetailSpace3 = "";
+            String strDetailDataSpace = "";
+            String strDetailIndexSpace = "";
             String strMaxDate = "";
             String strMinDate = "";
 
@@ -208,12 +208,12 @@ namespace U8DBTool
                     iIndex++;
                     strMainTableName = element.Attributes["MainTableName"].Value.ToString().Trim();
                     strDetailTableName = element.Attributes["DetailTableName"].Value.ToString().Trim();
-                    iCount = 0;
-                    iCount1 = 0;
-                    strMainSpace1 = "";
-                    strDetailSpace1 = "";
-                    strDetailSpace2 = "";
-                    strDetailSpace3 = "";
+                    iMainCount = 0;
+                    iDetailCount = 0;
+                    strMainDataSpace = "";
+                    strMainIndexSpace = "";
+                    strDetailDataSpace = "";
+                    strDetailIndexSpace = "";
                     strMaxDate = "";
                     strMinDate = "";
 
@@ -265,12 +265,10 @@ namespace U8DBTool
                         reader = cmd.ExecuteReader();
                         if (reader.Read())
                         {
-                            iCount = int.Parse(reader.GetString(1));
-                            // In sp_spaceused, column 3 is data space and column 4 is index space;
-                            // the names strMainSpace1 and strDetailSpace1 actually hold the main
-                            // table's data and index space.
-                            strMainSpace1 = reader.GetString(3);
-                            strDetailSpace1 = reader.GetString(4);
+                            iMainCount = int.Parse(reader.GetString(1));
+                            // In sp_spaceused, column 3 is data space and column 4 is index space.
+                            strMainDataSpace = reader.GetString(3);
+                            strMainIndexSpace = reader.GetString(4);
                         }
                         reader.Close();
 
@@ -312,23 +310,23 @@ namespace U8DBTool
                             reader = cmd.ExecuteReader();
                             if (reader.Read())
                             {
-                                iCount1 = int.Parse(reader.GetString(1));
-                                strDetailSpace2 = reader.GetString(3);
-                                strDetailSpace3 = reader.GetString(4);
+                                iDetailCount = int.Parse(reader.GetString(1));
+                                strDetailDataSpace = reader.GetString(3);
+                                strDetailIndexSpace = reader.GetString(4);
                             }
                             reader.Close();
                         }
 
                         tbResult.Rows.Add(iIndex+1, 
                             element.Attributes["Object"].Value.ToString(), 
-                            iCount, 
-                            iCount1,
+                            iMainCount, 
+                            iDetailCount,
                             strMinDate,
                             strMaxDate,
-                            strMainSpace1,
-                            strDetailSpace1,
-                            strDetailSpace2, 
-                            strDetailSpace3);
+                            strMainDataSpace,
+                            strMainIndexSpace,
+                            strDetailDataSpace, 
+                            strDetailIndexSpace);
                         // The Table nodes are selected again on each pass just to get the total
                         // count used for the percentage.
                         ReportProgress((int)(((iIndex + 1) / (float)doc.SelectNodes("./Config/U8Tables/Table").Count) * 100));
