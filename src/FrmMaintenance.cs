@@ -36,16 +36,16 @@ namespace U8DBTool
 
         private void cmbDB_SelectedIndexChanged(object sender, EventArgs e)
         {
-            string text = cmbDB.Text.Trim();
+            string dbName = cmbDB.Text.Trim();
             // The handler is also called directly after a run with a non-combo sender, so it reads
             // the selection from the combo itself.
-            if (text == "") return;
+            if (dbName == "") return;
             Cursor = Cursors.WaitCursor;
             EnableControl(false);
             try
             {
                 Instance instance = new Instance(_cnString);
-                gridProperty.DataSource = instance.GetDBProperty(text);
+                gridProperty.DataSource = instance.GetDBProperty(dbName);
             }
             catch (Exception exception)
             {
@@ -139,7 +139,7 @@ namespace U8DBTool
 
         private void InitializeComponent()
         {
-			Infragistics.Win.Appearance appearance = new Infragistics.Win.Appearance();
+			Infragistics.Win.Appearance appearance1 = new Infragistics.Win.Appearance();
             Infragistics.Win.Appearance appearance2 = new Infragistics.Win.Appearance();
             Infragistics.Win.Appearance appearance3 = new Infragistics.Win.Appearance();
             Infragistics.Win.Appearance appearance4 = new Infragistics.Win.Appearance();
@@ -151,7 +151,7 @@ namespace U8DBTool
             Infragistics.Win.Appearance appearance10 = new Infragistics.Win.Appearance();
             Infragistics.Win.Appearance appearance11 = new Infragistics.Win.Appearance();
             Infragistics.Win.Appearance appearance12 = new Infragistics.Win.Appearance();
-            Infragistics.Win.UltraWinTabControl.UltraTab ultraTab = new Infragistics.Win.UltraWinTabControl.UltraTab();
+            Infragistics.Win.UltraWinTabControl.UltraTab ultraTab1 = new Infragistics.Win.UltraWinTabControl.UltraTab();
             Infragistics.Win.UltraWinTabControl.UltraTab ultraTab2 = new Infragistics.Win.UltraWinTabControl.UltraTab();
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(FrmMaintenance));
             this.tabProperty = new Infragistics.Win.UltraWinTabControl.UltraTabPageControl();
@@ -186,9 +186,9 @@ namespace U8DBTool
             // 
             // gridProperty
             // 
-            appearance.BackColor = System.Drawing.SystemColors.Window;
-            appearance.BorderColor = System.Drawing.SystemColors.InactiveCaption;
-            this.gridProperty.DisplayLayout.Appearance = appearance;
+            appearance1.BackColor = System.Drawing.SystemColors.Window;
+            appearance1.BorderColor = System.Drawing.SystemColors.InactiveCaption;
+            this.gridProperty.DisplayLayout.Appearance = appearance1;
             this.gridProperty.DisplayLayout.BorderStyle = Infragistics.Win.UIElementBorderStyle.Solid;
             this.gridProperty.DisplayLayout.CaptionVisible = Infragistics.Win.DefaultableBoolean.False;
             appearance2.BackColor = System.Drawing.SystemColors.ActiveBorder;
@@ -302,12 +302,12 @@ namespace U8DBTool
             this.tab.SharedControlsPage = this.ultraTabSharedControlsPage1;
             this.tab.Size = new System.Drawing.Size(617, 474);
             this.tab.TabIndex = 11;
-            ultraTab.TabPage = this.tabProperty;
-            ultraTab.Text = "属性";
+            ultraTab1.TabPage = this.tabProperty;
+            ultraTab1.Text = "属性";
             ultraTab2.TabPage = this.tabPageEdit;
             ultraTab2.Text = "编辑";
             this.tab.Tabs.AddRange(new Infragistics.Win.UltraWinTabControl.UltraTab[] {
-            ultraTab,
+            ultraTab1,
             ultraTab2});
             this.tab.ViewStyle = Infragistics.Win.UltraWinTabControl.ViewStyle.Standard;
             // 

@@ -171,7 +171,7 @@ namespace U8DBTool
 
         private void InitializeComponent()
         {
-            Infragistics.Win.UltraWinTabControl.UltraTab ultraTab = new Infragistics.Win.UltraWinTabControl.UltraTab();
+            Infragistics.Win.UltraWinTabControl.UltraTab ultraTab1 = new Infragistics.Win.UltraWinTabControl.UltraTab();
             Infragistics.Win.UltraWinTabControl.UltraTab ultraTab2 = new Infragistics.Win.UltraWinTabControl.UltraTab();
             this.tabTables = new Infragistics.Win.UltraWinTabControl.UltraTabPageControl();
             this.gridTables = new Infragistics.Win.UltraWinGrid.UltraGrid();
@@ -279,12 +279,12 @@ namespace U8DBTool
             this.tab.SharedControlsPage = this.ultraTabSharedControlsPage1;
             this.tab.Size = new System.Drawing.Size(617, 474);
             this.tab.TabIndex = 11;
-            ultraTab.TabPage = this.tabTables;
-            ultraTab.Text = "表统计";
+            ultraTab1.TabPage = this.tabTables;
+            ultraTab1.Text = "表统计";
             ultraTab2.TabPage = this.tabObjects;
             ultraTab2.Text = "业务对象";
             this.tab.Tabs.AddRange(new Infragistics.Win.UltraWinTabControl.UltraTab[] {
-            ultraTab,
+            ultraTab1,
             ultraTab2});
             this.tab.ViewStyle = Infragistics.Win.UltraWinTabControl.ViewStyle.Standard;
             // 
