@@ -555,10 +555,10 @@ namespace U8DBTool
 					// per row, and File.AppendText creates it if it does not exist.
 					if(txtFile.Text.Trim()!="")
 					{
-						using(StreamWriter sr=File.AppendText(txtFile.Text.Trim()))
+						using(StreamWriter sw=File.AppendText(txtFile.Text.Trim()))
 						{
-							sr.WriteLine(Str);
-							sr.Close();
+							sw.WriteLine(Str);
+							sw.Close();
 						}
 					}
 				}
