@@ -5,7 +5,7 @@ using Xunit;
 
 namespace U8DBTool.Tests
 {
-    /// <summary>Jobs 9, 10 and 11, through the worker overloads the analysis screens call, against the stand-in.</summary>
+    /// <summary>The database overview, table statistics and business objects, through the worker overloads the analysis screens call, against the stand-in.</summary>
     public class AnalysisTests
     {
         private readonly BackgroundWorker _worker = new BackgroundWorker { WorkerReportsProgress = true };

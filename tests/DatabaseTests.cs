@@ -2,7 +2,7 @@ using Xunit;
 
 namespace U8DBTool.Tests
 {
-    /// <summary>Jobs 4 and 5, through Database as FrmMaintenance calls it, against the stand-in.</summary>
+    /// <summary>Shrinking and index rebuilds, through Database as FrmMaintenance calls it, against the stand-in.</summary>
     public class DatabaseTests
     {
         private readonly Database _database = new Database(StandIn.SampleDatabase, StandIn.ConnectionString);

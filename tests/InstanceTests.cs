@@ -7,7 +7,7 @@ using Xunit;
 
 namespace U8DBTool.Tests
 {
-    /// <summary>Jobs 2, 3, 6, 7 and 8, through Instance as the forms call it, against the stand-in.</summary>
+    /// <summary>Databases, their properties, sessions, blocking and statements, through Instance as the forms call it, against the stand-in.</summary>
     public class InstanceTests
     {
         private readonly Instance _instance = new Instance(StandIn.ConnectionString);

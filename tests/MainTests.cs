@@ -4,7 +4,7 @@ using Xunit;
 
 namespace U8DBTool.Tests
 {
-    /// <summary>Job 1: the portal opens a screen through Main.</summary>
+    /// <summary>The portal opens a screen through Main.</summary>
     public class MainTests
     {
         [Fact]
